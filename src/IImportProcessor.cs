@@ -1,0 +1,7 @@
+namespace PELDEBEX.ServerCluster.Email.Gateway
+{
+    public interface IImportProcessor
+    {
+        void ProcessEmail(string file);
+    }
+}
