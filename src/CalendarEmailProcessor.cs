@@ -107,8 +107,8 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                 }
 
                 var organizerUserId = Guid.Empty;
-                Calendar.Calendar calendarItem = null;
-                foreach (Calendar.Calendar tmpCalendarItem in calendars)
+                Calendar calendarItem = null;
+                foreach (Calendar tmpCalendarItem in calendars)
                 {
                     // The stored copy to update is the one whose organiser is a recipient of this
                     // mail and also owns that calendar. The first such match wins.

@@ -10,14 +10,12 @@ using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.ServerCluster.Core;
 using PELDEBEX.ServerCluster.Database;
 using PELDEBEX.ServerCluster.Email.Gateway;
-using PELDEBEX.ServerCluster.Entity;
 using PELDEBEX.ServerCluster.Object;
 using PELDEBEX.ServerCluster.Message.Delegate;
 using PELDEBEX.ServerCluster.Message.Queue.Interface;
 using PELDEBEX.ServerCluster.Module;
 using PELDEBEX.ServerCluster.Property;
 using PELDEBEX.ServerCluster.Relation;
-using PELDEBEX.ServerCluster.Utils.Mail;
 using PELDEBEX.Utils.Common;
 
 namespace PELDEBEX.ServerCluster.Email.Gateway

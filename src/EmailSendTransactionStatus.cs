@@ -15,5 +15,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 		SaveToPELDEBEX = 0x02,				// save
 		SendToImap = 0x04,				// imap
 		Deleted = 0x08,					// delete
+		Add = None, Completed = Deleted,
+		SmtpSuccess = SendEmailOut, ImapSuccess = SendToImap, GmailSuccess = SaveToPELDEBEX,
 	}
 }

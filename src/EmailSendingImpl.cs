@@ -283,7 +283,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 		/// <summary>
 		/// Returning null gives the remoted object an unlimited lease.
 		/// </summary>
-		public override Object InitializeLifetimeService() {
+		public override object InitializeLifetimeService() {
 			return null;
 		}
 		#endregion

@@ -106,7 +106,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
 
         public bool HasRelations => Relations.Count != 0;
 
-        public Email.EmailClientRecord EmailClientRecord { get; set; }
+        public EmailClientRecord EmailClientRecord { get; set; }
 
         private bool? _hasAttachment = null;
 

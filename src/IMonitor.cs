@@ -1,0 +1,12 @@
+namespace PELDEBEX.ServerCluster.Email.Gateway
+{
+    /// <summary>
+    /// A background monitor that the host starts and stops.
+    /// </summary>
+    public interface IMonitor
+    {
+        void Start();
+
+        void Stop();
+    }
+}
