@@ -223,7 +223,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
 
                 if (mailMessage.IsDeliveryFailed)
                 {
-                    Guid bulkEmailId = mailMessage.BulkEmailId;
+                    Guid bulkEmailId = mailMessage.BulkEmailItemId;
                     if (bulkEmailId != Guid.Empty)
                     {
                         BulkEmailSent bulkEmailSent = _bulkEmailSentOps.Get(bulkEmailId);

@@ -197,7 +197,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 				sbBody.AppendLine();
 				sbBody.Append(errorMessage);
 				mail.BodyPlainText = sbBody.ToString();
-				mail.AddHeader(EmailHeaderType.From, fromAddress, true);
+				mail.AddHeader(EmailHeaderType.XFrom, fromAddress, true);
 				// The report is tagged as inbound so it is delivered locally rather than sent out
 				// again.
 				mail.AddHeader(EmailHeaderType.Direction, EmailDirection.In.ToString(), true);
