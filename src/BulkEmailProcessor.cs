@@ -171,6 +171,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
 
                     this.logger.LogDebug("Saved the bulk email item sent");
                     gmm.BulkEmailItemId = sentId;
+                    gmm.MessageId = string.Format(GatewayConstants.MessageIdPattern, Guid.NewGuid(), Environment.MachineName);
                     var fileName = gmm.SaveToDirectory(this.mailBox.Outgoing);
 
                     this.logger.LogDebug("Saved email file to: {file}", fileName);

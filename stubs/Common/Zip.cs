@@ -46,9 +46,10 @@ namespace PELDEBEX.Utils.Zip
         public void ExtractToDirectory(string archiveFile, string destinationDir, IProgress<AsyncRequestProgress> progress)
         {
             var root = Path.GetFullPath(destinationDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            Directory.CreateDirectory(root);
             using (var archive = ZipFile.OpenRead(archiveFile))
             {
+                // Created once the archive has opened, as the framework's extract does: a bad zip leaves no folder.
+                Directory.CreateDirectory(root);
                 var entries = archive.Entries.Where(e => !e.FullName.EndsWith("/") && !e.FullName.EndsWith("\\")).ToList();
                 for (int i = 0; i < entries.Count; i++)
                 {

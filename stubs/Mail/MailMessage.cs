@@ -18,7 +18,7 @@ namespace PELDEBEX.Utils.Mail
         string BodyHtmlText { get; set; }
         string BodyPlainText { get; set; }
         DateTime Date { get; }
-        string MessageId { get; }
+        string MessageId { get; set; }
         string InReplyTo { get; }
         string ThreadId { get; set; }
         long Size { get; }

@@ -81,14 +81,15 @@ namespace PELDEBEX.Utils.Mail
             return Convert.ToBase64String(bytes);
         }
 
-        /// <summary>Base64 of the first 22 bytes (the thread's first message); null when not a thread index.</summary>
+        /// <summary>Base64 of the first 22 bytes (the thread's first message) of a reply's longer Thread-Index; null for a
+        /// thread's first message or when not a thread index.</summary>
         public string GetBaseThreadId(string threadId)
         {
             if (string.IsNullOrEmpty(threadId)) return null;
             try
             {
                 var bytes = Convert.FromBase64String(threadId.Trim());
-                return bytes.Length < BaseThreadIdLength ? null : Convert.ToBase64String(bytes, 0, BaseThreadIdLength);
+                return bytes.Length <= BaseThreadIdLength ? null : Convert.ToBase64String(bytes, 0, BaseThreadIdLength);
             }
             catch (FormatException)
             {
