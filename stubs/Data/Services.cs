@@ -25,9 +25,9 @@ namespace PELDEBEX.ServerCluster.Account
             if (typeof(T) == typeof(EmailAccount))
                 accounts = Access.With(a => EmailAccounts(a, null));
             else if (typeof(T) == typeof(GoogleAccount))
-                accounts = Access.With(a => Accounts(a, "GoogleAccounts", null, r => new GoogleAccount { Id = r.Get<Guid>("Id"), EmailAddress = r.Get<string>("EmailAddress") }));
+                accounts = Access.With(a => Accounts(a, "GoogleAccounts", null, MapGoogle));
             else if (typeof(T) == typeof(Microsoft365Account))
-                accounts = Access.With(a => Accounts(a, "Microsoft365Accounts", null, r => new Microsoft365Account { Id = r.Get<Guid>("Id"), EmailAddress = r.Get<string>("EmailAddress") }));
+                accounts = Access.With(a => Accounts(a, "Microsoft365Accounts", null, MapMicrosoft365));
             else
                 throw new NotSupportedException("No accounts of type " + typeof(T).Name);
             return (IEnumerable<T>)accounts;
@@ -40,14 +40,12 @@ namespace PELDEBEX.ServerCluster.Account
 
         GoogleAccount IGoogleAccountService.FindByEmailAddress(string emailAddress)
         {
-            return emailAddress == null ? null : Access.With(a => Accounts(a, "GoogleAccounts", emailAddress,
-                r => new GoogleAccount { Id = r.Get<Guid>("Id"), EmailAddress = r.Get<string>("EmailAddress") }).FirstOrDefault());
+            return emailAddress == null ? null : Access.With(a => Accounts(a, "GoogleAccounts", emailAddress, MapGoogle).FirstOrDefault());
         }
 
         Microsoft365Account IMicrosoft365AccountService.FindByEmailAddress(string emailAddress)
         {
-            return emailAddress == null ? null : Access.With(a => Accounts(a, "Microsoft365Accounts", emailAddress,
-                r => new Microsoft365Account { Id = r.Get<Guid>("Id"), EmailAddress = r.Get<string>("EmailAddress") }).FirstOrDefault());
+            return emailAddress == null ? null : Access.With(a => Accounts(a, "Microsoft365Accounts", emailAddress, MapMicrosoft365).FirstOrDefault());
         }
 
         public IEnumerable<SmtpConfiguration> LoadAll()
@@ -55,6 +53,11 @@ namespace PELDEBEX.ServerCluster.Account
             return Access.With(a => a.Read("select ServerName, MaxConcurrence from SmtpConfigurations", null,
                 r => new SmtpConfiguration { ServerName = r.Get<string>("ServerName"), MaxConcurrence = r.Get<int>("MaxConcurrence") }));
         }
+
+        private static GoogleAccount MapGoogle(Row r) => new GoogleAccount { Id = r.Get<Guid>("Id"), EmailAddress = r.Get<string>("EmailAddress") };
+
+        private static Microsoft365Account MapMicrosoft365(Row r) =>
+            new Microsoft365Account { Id = r.Get<Guid>("Id"), EmailAddress = r.Get<string>("EmailAddress") };
 
         /// <summary>All rows of the table, or those with this address when one is given.</summary>
         private static List<T> Accounts<T>(Access access, string table, string emailAddress, Func<Row, T> map)
