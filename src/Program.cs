@@ -34,8 +34,6 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
         private static readonly ILogger Logger = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
 
         public MailBox MailBox { get; private set; }
-        public AccountService Accounts { get; private set; }
-        public EmailDao EmailDao { get; private set; }
         public MessageDeliver MessageDeliver { get; private set; }
         public EmailClassifyProcessor EmailClassifyProcessor { get; private set; }
         public EmailProcessorManager IncomingManager { get; private set; }
@@ -89,13 +87,13 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
             var program = new Program();
             var mailBox = program.MailBox = new MailBox(settings["MailRoot"], new DirectoryProxy());
             Access.Initialize(settings["DatabaseFile"], Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Schema.sql"));
-            var accounts = program.Accounts = new AccountService();
+            var accounts = new AccountService();
             var context = new StaticApplicationContext();
             context.AddObject(accounts);
             ContextRegistry.RegisterContext(context);
 
             var gatewaySettings = new EmailGatewaySettings(null);
-            var emailDao = program.EmailDao = new EmailDao(gatewaySettings);
+            var emailDao = new EmailDao(gatewaySettings);
             var messageDeliver = program.MessageDeliver =
                 new MessageDeliver(new MessageQueueFactory(), gatewaySettings, new MessageServerLog());
             var mailUtils = new MailMessageUtils();

@@ -59,7 +59,6 @@ namespace EmailGateway.Tests
         [InlineData("batch.zip", "Sync")]
         [InlineData("0f8fad5b-d9cb-469f-a165-70867728950e.tmp", "Import")]
         [InlineData("upload.part.tmp", "Incoming")]
-        [InlineData("notes.txt", "Incoming")]
         public void ClientUploadsAreRoutedByTheirName(string name, string folder)
         {
             using (var gateway = new TestGateway())

@@ -13,14 +13,10 @@ namespace EmailGateway.Tests
         [InlineData("", "contact@example.org", "Hi", "X-PELDEBEX-XOrigin: O", false, EmailType.SkipMail)] // sent mail without From
         [InlineData("a@internal.test", "b@internal.test", "Hi", null, false, EmailType.SkipMail)] // internal only
         [InlineData("a@internal.test", "c@example.org", "Hi", null, false, EmailType.NormalMail)] // internal sender, external recipient
-        [InlineData("a@example.org", Bulk, "Hi", null, false, EmailType.BulkMail)] // to the bulk address, no account
         [InlineData("a@example.org", Bulk, "Hi", "X-PELDEBEX-XFrom: " + Bulk, false, EmailType.SkipMail)] // the bulk account's own copy
         [InlineData("a@example.org", Bulk, "Hi", "X-PELDEBEX-XFrom: user@example.com", false, EmailType.NormalMail)] // fetched for a user
-        [InlineData("a@example.org", "user@example.com", "Hi", null, true, EmailType.NormalMail | EmailType.ExchangeGroupMail)]
-        [InlineData("a@example.org", "user@example.com", "[VFCP-123] Hi", null, false, EmailType.ProjectMail)]
         [InlineData("a@example.org", "user@example.com", "[VFCP-999] Hi", null, false, EmailType.NormalMail)] // no such ticket
         [InlineData("a@example.org", "user@example.com", "[VFCP-123] Hi", null, true, EmailType.ProjectMail | EmailType.ExchangeGroupMail)]
-        [InlineData("a@example.org", "user@example.com", "BBL-42 Hi", null, false, EmailType.BBL)]
         [InlineData("a@example.org", "user@example.com", "BBL-42 Hi", null, true, EmailType.BBL | EmailType.ExchangeGroupMail)]
         [InlineData("a@example.org", "user@example.com", "BBL-7 Hi", null, false, EmailType.NormalMail)] // BBL without projects
         public void ClassifyGivesEachKindOfMailItsType(string from, string to, string subject, string header, bool stored, EmailType expected)

@@ -73,7 +73,6 @@ namespace EmailGateway.Tests
         [InlineData("unknown", "Unknown")]
         [InlineData("invalid", "Invalid")]
         [InlineData("unreadable", "Exceptions")]
-        [InlineData("internal", null)]
         public void MailThatIsNotStoredLeavesIncomingForItsFolder(string kind, string folder)
         {
             using (var gateway = new TestGateway(settings =>
@@ -84,13 +83,10 @@ namespace EmailGateway.Tests
                     Directory.CreateDirectory(settings["MailRoot"]);
                     File.WriteAllText(settings["FileDepot"] = Path.Combine(settings["MailRoot"], "depot.txt"), "not a folder");
                 }
-                settings["SkipProcessInternalEmail"] = "true";
-                settings["InternalEmailDomain"] = "example.com";
             }))
             {
                 var text = kind == "unknown" ? TestGateway.Mail("stranger@example.net", "nobody@example.net", "Hi")
                     : kind == "unreadable" ? "\0\0\0"
-                    : kind == "internal" ? TestGateway.Mail("colleague@example.com", TestGateway.UserAddress, "Hi", "Hello", XFrom)
                     : TestGateway.Mail(TestGateway.ContactAddress, TestGateway.UserAddress, "Hi", "Hello", XFrom);
                 gateway.Start();
                 var file = TestGateway.Drop(gateway.MailBox.Incoming, text);

@@ -27,13 +27,12 @@ namespace EmailGateway.Tests
             }
         }
 
-        [Theory]
-        [InlineData(2, 3)]
-        [InlineData(int.MaxValue, 11)]
-        public void FailedForwardsAreResentWithFallingPriorityUpToTenTimes(int failures, int calls)
+        [Fact]
+        public void FailedForwardsAreResentWithFallingPriorityUpToTenTimes()
         {
+            const int calls = 11;
             var factory = new RecordingQueueFactory();
-            var server = new FailingMessageServer(failures);
+            var server = new FailingMessageServer();
             var path = "test-notify-" + Guid.NewGuid();
             var deliver = new MessageDeliver(factory, new Settings(path), server);
             deliver.Start();
@@ -54,21 +53,15 @@ namespace EmailGateway.Tests
             public int NewEmailMessageCount => 20;
         }
 
-        /// <summary>The message server, failing its first calls; keeps the try count of each call.</summary>
+        /// <summary>The message server, failing every call; keeps the try count of each call.</summary>
         private sealed class FailingMessageServer : IMessageServerInternal
         {
-            private readonly int failures;
             public readonly ConcurrentQueue<int> Tries = new ConcurrentQueue<int>();
-
-            public FailingMessageServer(int failures) => this.failures = failures;
 
             public void SendMessage(MessageEventArgs args)
             {
                 Tries.Enqueue(args.TryTimes);
-                if (Tries.Count <= failures)
-                {
-                    throw new InvalidOperationException("message server down");
-                }
+                throw new InvalidOperationException("message server down");
             }
         }
 

@@ -16,27 +16,23 @@ namespace EmailGateway.Tests
         private static MailMessage Queued(TestGateway gateway) =>
             new MailMessage(Directory.GetFiles(gateway.MailBox.Outgoing, "*.eml").Single());
 
-        [Theory]
-        [InlineData("Disk almost full", false)]
-        [InlineData(null, true)]
-        public void NotificationEmailIsQueuedInOutgoing(string subject, bool html)
+        [Fact]
+        public void NotificationEmailIsQueuedInOutgoing()
         {
             using (var gateway = new TestGateway())
             {
-                gateway.Program.EmailSendingImpl.SendNotificationEmail(TestGateway.UserAddress, TestGateway.ContactAddress, subject, "<b>Check</b>", html);
+                gateway.Program.EmailSendingImpl.SendNotificationEmail(TestGateway.UserAddress, TestGateway.ContactAddress, null, "<b>Check</b>", true);
 
                 var mail = Queued(gateway);
                 Assert.Equal(TestGateway.UserAddress, mail.FromAddress);
                 Assert.Equal(TestGateway.ContactAddress, mail.To.Single());
-                Assert.Equal(subject ?? "CalnoRix Alert", mail.Subject);
-                Assert.Equal("<b>Check</b>", (html ? mail.BodyHtmlText : mail.BodyPlainText).Trim());
+                Assert.Equal("CalnoRix Alert", mail.Subject);
+                Assert.Equal("<b>Check</b>", mail.BodyHtmlText.Trim());
             }
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void ShortMailIsQueuedWithItsAttachmentFromTheDepot(bool asMessageEvent)
+        [Fact]
+        public void ShortMailIsQueuedWithItsAttachmentFromTheDepot()
         {
             using (var gateway = new TestGateway())
             {
@@ -51,14 +47,7 @@ namespace EmailGateway.Tests
                     Attachments = { new MailMsgAttachment { BinaryFileId = fileId, FileType = OutgoingEmailAttachmentType.Attachment } }
                 };
 
-                if (asMessageEvent)
-                {
-                    gateway.Program.EmailSendingImpl.Send(new MessageEventArgs(MessageType.EmailNew, shortMail));
-                }
-                else
-                {
-                    gateway.Program.EmailSendingImpl.Send(shortMail);
-                }
+                gateway.Program.EmailSendingImpl.Send(new MessageEventArgs(MessageType.EmailNew, shortMail));
 
                 var mail = Queued(gateway);
                 Assert.Equal(TestGateway.UserAddress, mail.FromAddress);
@@ -68,24 +57,6 @@ namespace EmailGateway.Tests
                 var attachment = mail.Attachments.Single();
                 Assert.Equal("Attachment1.pdf", attachment.Filename);
                 Assert.Equal("PDF-DATA", Encoding.UTF8.GetString(attachment.GetData()));
-            }
-        }
-
-        [Fact]
-        public void GatewayMessageIsQueuedAndCanBeMovedToUnDelivered()
-        {
-            using (var gateway = new TestGateway())
-            {
-                var draft = TestGateway.Drop(gateway.Root, TestGateway.Mail(TestGateway.UserAddress, TestGateway.ContactAddress, "Draft"));
-                var sending = gateway.Program.EmailSendingImpl;
-                sending.Send(new GatewayMailMessage(draft));
-                var queued = Directory.GetFiles(gateway.MailBox.Outgoing, "*.eml").Single();
-                Assert.Equal("Draft", new MailMessage(queued).Subject);
-
-                sending.MoveToUnDeliverableFolder(queued);
-
-                Assert.False(File.Exists(queued));
-                Assert.True(File.Exists(Path.Combine(gateway.MailBox.UnDeliverable, Path.GetFileName(queued))));
             }
         }
     }

@@ -52,15 +52,8 @@ namespace PELDEBEX.Utils.Common
 
         public void Dispose()
         {
-            try
-            {
-                stopwatch.Stop();
-                Logger.LogDebug("{Operation} took {Elapsed} ms", operationName, stopwatch.ElapsedMilliseconds);
-            }
-            catch
-            {
-                // Timing must never disturb the measured work.
-            }
+            stopwatch.Stop();
+            Logger.LogDebug("{Operation} took {Elapsed} ms", operationName, stopwatch.ElapsedMilliseconds);
         }
     }
 }

@@ -1,6 +1,5 @@
 // Replaces the cluster's PELDEBEX.Utils.Collection PriorityQueue: highest priority first, FIFO within
 // one priority (unlike .NET 6's min-first System.Collections.Generic.PriorityQueue). Not thread-safe.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -26,10 +25,6 @@ namespace PELDEBEX.Utils.Collection
         /// <summary>Removes the oldest element of the highest priority and returns it with its priority.</summary>
         public TElement Dequeue(out TPriority priority)
         {
-            if (Count == 0)
-            {
-                throw new InvalidOperationException("The queue is empty.");
-            }
             var first = queues.First();
             priority = first.Key;
             var element = first.Value.Dequeue();

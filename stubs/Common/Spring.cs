@@ -1,6 +1,5 @@
 // Stands in for Spring.NET's ContextRegistry (Spring.NET is not available): a process-wide registry
 // of one application context, filled by the start, that hands out objects by type.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -16,12 +15,11 @@ namespace Spring.Context.Support
 {
     public static class ContextRegistry
     {
-        private static volatile IApplicationContext context;
+        private static IApplicationContext context;
 
-        /// <summary>The registered context; throws when none has been registered.</summary>
         public static IApplicationContext GetContext()
         {
-            return context ?? throw new InvalidOperationException("No application context has been registered.");
+            return context;
         }
 
         public static void RegisterContext(IApplicationContext applicationContext)
@@ -36,24 +34,13 @@ namespace Spring.Context.Support
 
         public void AddObject(object instance)
         {
-            lock (objects)
-            {
-                objects.Add(instance);
-            }
+            objects.Add(instance);
         }
 
-        /// <summary>The first registered object assignable to T; throws when there is none.</summary>
+        /// <summary>The first registered object assignable to T.</summary>
         public T GetObject<T>()
         {
-            lock (objects)
-            {
-                var match = objects.OfType<T>().FirstOrDefault();
-                if (match == null)
-                {
-                    throw new InvalidOperationException("No object of type " + typeof(T).FullName + " is registered.");
-                }
-                return match;
-            }
+            return objects.OfType<T>().First();
         }
     }
 }

@@ -77,7 +77,6 @@ namespace PELDEBEX.ServerCluster.Database
 
         public void Dispose()
         {
-            _transaction?.Dispose();
             _connection.Dispose();
         }
 
@@ -178,17 +177,16 @@ namespace PELDEBEX.ServerCluster.Database
             {
                 return default(T);
             }
-            var text = value as string;
             var invariant = CultureInfo.InvariantCulture;
             object result;
             if (type == typeof(Guid))
-                result = Guid.Parse(text ?? Convert.ToString(value, invariant));
+                result = Guid.Parse((string)value);
             else if (type == typeof(bool))
-                result = text != null ? text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) : Convert.ToInt64(value, invariant) != 0;
+                result = Convert.ToInt64(value, invariant) != 0;
             else if (type == typeof(DateTime))
-                result = DateTime.Parse(text ?? Convert.ToString(value, invariant), invariant, DateTimeStyles.RoundtripKind);
+                result = DateTime.Parse((string)value, invariant, DateTimeStyles.RoundtripKind);
             else if (type.IsEnum)
-                result = text != null ? Enum.Parse(type, text, true) : Enum.ToObject(type, Convert.ToInt64(value, invariant));
+                result = Enum.Parse(type, (string)value);
             else
                 result = Convert.ChangeType(value, type, invariant);
             return (T)result;
@@ -230,20 +228,12 @@ namespace PELDEBEX.ServerCluster.Database
     {
         public static T Read(Access access, Guid id)
         {
-            CheckType();
             return (T)(object)EmailOps.ReadEmail(access, id);
         }
 
         public static void Update(Access access, T entity)
         {
-            CheckType();
             EmailOps.Update(access, (Email.Email)(object)entity);
-        }
-
-        private static void CheckType()
-        {
-            if (typeof(T) != typeof(Email.Email))
-                throw new NotSupportedException("EntityDao stores only " + typeof(Email.Email).FullName);
         }
     }
 }

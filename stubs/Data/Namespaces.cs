@@ -14,13 +14,6 @@ namespace PELDEBEX.ServerCluster.Common
     }
 }
 
-namespace PELDEBEX.ServerCluster.Property
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace PELDEBEX.ServerCluster.Property.Interface
 {
     internal static class NamespaceMarker
@@ -29,13 +22,6 @@ namespace PELDEBEX.ServerCluster.Property.Interface
 }
 
 namespace PELDEBEX.ServerCluster.Message.Queue.Interface
-{
-    internal static class NamespaceMarker
-    {
-    }
-}
-
-namespace PELDEBEX.ServerCluster.Server
 {
     internal static class NamespaceMarker
     {

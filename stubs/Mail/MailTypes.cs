@@ -86,8 +86,8 @@ namespace PELDEBEX.Utils.Mail
         bool IsFileAttachment { get; }
         long Size { get; }
         byte[] GetData();
-        /// <summary>Writes the content into the folder; an existing file is overwritten when overwrite is
-        /// true, else a free name is chosen. Returns the full path written.</summary>
+        /// <summary>Writes the content into the folder, over an existing file of that name (both callers
+        /// pass overwrite = true). Returns the full path written.</summary>
         string SaveToFolder(string folder, bool overwrite);
     }
 
@@ -126,8 +126,6 @@ namespace PELDEBEX.Utils.Mail
             string name = string.Concat((Filename.Length > 0 ? Filename : "attachment")
                 .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
             string path = Path.Combine(folder, name);
-            for (int i = 1; !overwrite && File.Exists(path); i++)
-                path = Path.Combine(folder, Path.GetFileNameWithoutExtension(name) + "(" + i + ")" + Path.GetExtension(name));
             File.WriteAllBytes(path, GetData());
             return Path.GetFullPath(path);
         }

@@ -105,10 +105,6 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
         public string Download(Guid binaryFileId)
         {
             var source = _storage.GetFilename(binaryFileId);
-            if (source == null || !File.Exists(source))
-            {
-                throw new FileNotFoundException("No stored file for binary file id " + binaryFileId, source);
-            }
             var copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + Path.GetExtension(source));
             File.Copy(source, copy);
             return copy;

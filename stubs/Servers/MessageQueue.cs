@@ -4,21 +4,14 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Microsoft.Extensions.Logging;
-using PELDEBEX.Utils.Common;
 
 namespace PELDEBEX.ServerCluster.Message.Queue
 {
     public enum MessagePriority
     {
-        Lowest,
-        VeryLow,
         BelowNormal,
         Normal,
-        AboveNormal,
-        High,
-        VeryHigh,
-        Highest
+        AboveNormal
     }
 
     public interface IMessage
@@ -94,16 +87,11 @@ namespace PELDEBEX.ServerCluster.Message.Queue
     /// </summary>
     public class InProcessMessageQueue : IMessageQueue
     {
-        private static readonly ILogger Logger = AppLogger.CreateLogger(typeof(InProcessMessageQueue));
         private static readonly Dictionary<string, Store> Stores = new Dictionary<string, Store>(StringComparer.OrdinalIgnoreCase);
         private readonly Store _store;
 
         public InProcessMessageQueue(string path)
         {
-            if (string.IsNullOrWhiteSpace(path))
-            {
-                throw new ArgumentException("Queue path is empty", nameof(path));
-            }
             Path = path;
             lock (Stores)
             {
@@ -167,43 +155,24 @@ namespace PELDEBEX.ServerCluster.Message.Queue
             return result.Message;
         }
 
-        /// <summary>Withdraws this handle's pending receives, so their messages stay in the queue.</summary>
+        /// <summary>Nothing to release: the queue lives in the process.</summary>
         public void Close()
         {
-            lock (_store)
-            {
-                var others = new Queue<ReceiveResult>();
-                foreach (var r in _store.Receivers)
-                {
-                    if (r.Owner != this)
-                    {
-                        others.Enqueue(r);
-                    }
-                }
-                _store.Receivers = others;
-            }
         }
 
         private void Raise(ReceiveResult result)
         {
-            try
-            {
-                ReceiveCompleted?.Invoke(this, result);
-            }
-            catch (Exception ex)
-            {
-                Logger.LogError(ex, "ReceiveCompleted handler failed on queue {Path}", Path);
-            }
+            ReceiveCompleted?.Invoke(this, result);
         }
 
         private class Store
         {
             public readonly Queue<IMessage>[] Messages = CreateLevels();
-            public Queue<ReceiveResult> Receivers = new Queue<ReceiveResult>();
+            public readonly Queue<ReceiveResult> Receivers = new Queue<ReceiveResult>();
 
             private static Queue<IMessage>[] CreateLevels()
             {
-                var levels = new Queue<IMessage>[(int)MessagePriority.Highest + 1];
+                var levels = new Queue<IMessage>[(int)MessagePriority.AboveNormal + 1];
                 for (var i = 0; i < levels.Length; i++)
                 {
                     levels[i] = new Queue<IMessage>();
