@@ -4,6 +4,9 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 using PELDEBEX.ServerCluster.Account;
@@ -26,8 +29,8 @@ using Spring.Context.Support;
 namespace PELDEBEX.ServerCluster.Email.Gateway
 {
     /// <summary>
-    /// The start: creates the gateway's classes from the settings, runs its monitors until Ctrl+C
-    /// and then stops them.
+    /// The start: creates the gateway's classes from the settings, publishes its remote entry
+    /// points, runs its monitors until Ctrl+C and then stops them.
     /// </summary>
     public class Program
     {
@@ -63,6 +66,12 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
         public static void Main()
         {
             var program = Build(ConfigurationManager.AppSettings);
+            // Other servers of the cluster reach the gateway's remote entry points over TCP.
+            var port = int.Parse(ConfigurationManager.AppSettings["RemotingPort"] ?? "8085");
+            ChannelServices.RegisterChannel(new TcpChannel(port), false);
+            RemotingServices.Marshal(program.EmailSendingImpl, "EmailSending");
+            RemotingServices.Marshal(program.Importer, "EmailImport");
+            Logger.LogInformation("Remoting on port {Port}: EmailSending, EmailImport", port);
             var stopped = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>
             {

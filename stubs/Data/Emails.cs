@@ -167,6 +167,7 @@ namespace PELDEBEX.ServerCluster.Email
 namespace PELDEBEX.ServerCluster.Email.Item
 {
     /// <summary>A request to send a mail, also carried as JSON in a MessageEventArgs.</summary>
+    [Serializable]
     public class MailMsgShort
     {
         public string From { get; set; }
@@ -177,6 +178,7 @@ namespace PELDEBEX.ServerCluster.Email.Item
         public IList<MailMsgAttachment> Attachments { get; set; } = new List<MailMsgAttachment>();
     }
 
+    [Serializable]
     public class MailMsgAttachment
     {
         public Guid BinaryFileId { get; set; }
