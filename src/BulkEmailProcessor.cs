@@ -129,8 +129,8 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
             // The original subject and bodies are captured before the loop. Each recipient's tags
             // are applied to fresh copies, not to text already merged for the previous recipient.
             var subject = gmm.Subject;
-            var bodyHtml = gmm.BodyHtmlText ?? string.Empty;
-            var bodyText = gmm.BodyPlainText ?? string.Empty;
+            var bodyHtml = gmm.BodyHtmlText;
+            var bodyText = gmm.BodyPlainText;
             for (int index = 0; index < recCount; index++)
             {
                 // To, Cc and Bcc are cleared so each copy goes to exactly one address.

@@ -71,8 +71,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
             try
             {
                 var e = mailMessage.Event;
-                // A cancellation sets the meeting to MeetingStatus.Active.
-                this.emailDao.UpdateMeetingStatus(e.UID, MeetingStatus.Active);
+                this.emailDao.UpdateMeetingStatus(e.UID, MeetingStatus.Cancelled);
             }
             catch (Exception ex)
             {

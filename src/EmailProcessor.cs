@@ -216,29 +216,34 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
             // Returned mail with the original message attached
             if (!delivered && gatewayMailMessage.Subject.StartsWith("Undelivered Mail Returned") && gatewayMailMessage.Attachments.Count == 1 && gatewayMailMessage.Attachments[0].Filename.EndsWith(".eml"))
             {
-                // The attachment is saved to a temp folder so MailMessage can parse it from a file
-                // path.
-                string file = gatewayMailMessage.Attachments[0].SaveToFolder(Disk.GetTempFolder(), true);
-                MailMessage mailMessage = new MailMessage(file);
-
-                if (mailMessage.IsDeliveryFailed)
+                // The attachment is saved to a new temp folder of its own so MailMessage can
+                // parse it from a file path.
+                string file = gatewayMailMessage.Attachments[0].SaveToFolder(Disk.GetTempFolder("Email"), true);
+                try
                 {
-                    Guid bulkEmailId = mailMessage.BulkEmailItemId;
-                    if (bulkEmailId != Guid.Empty)
+                    MailMessage mailMessage = new MailMessage(file);
+
+                    if (mailMessage.IsDeliveryFailed)
                     {
-                        BulkEmailSent bulkEmailSent = _bulkEmailSentOps.Get(bulkEmailId);
-                        if (bulkEmailSent != null)
+                        Guid bulkEmailId = mailMessage.BulkEmailItemId;
+                        if (bulkEmailId != Guid.Empty)
                         {
-                            bulkEmailSent.IsPending = false;
-                            bulkEmailSent.IsSendOut = false;
-                            _bulkEmailSentOps.Update(bulkEmailSent);
-                            delivered = true;
+                            BulkEmailSent bulkEmailSent = _bulkEmailSentOps.Get(bulkEmailId);
+                            if (bulkEmailSent != null)
+                            {
+                                bulkEmailSent.IsPending = false;
+                                bulkEmailSent.IsSendOut = false;
+                                _bulkEmailSentOps.Update(bulkEmailSent);
+                                delivered = true;
+                            }
                         }
                     }
                 }
-                // This deletes the whole folder the file was saved in, not only the file itself.
-                // It is skipped if parsing throws.
-                Disk.DeleteAllFiles(System.IO.Path.GetDirectoryName(file), true);
+                finally
+                {
+                    // This deletes the whole folder the file was saved in, also when parsing throws.
+                    Disk.DeleteAllFiles(System.IO.Path.GetDirectoryName(file), true);
+                }
             }
 
             // Reply

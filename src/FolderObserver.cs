@@ -61,7 +61,8 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
         /// Polling loop run on the background thread. Each file is handled on its own, so one bad
         /// file never stops the rest of the batch. Invalid mail goes to the Invalid folder,
         /// unexpected failures go to the Exception folder, and transient DAO or database failures
-        /// leave the file where it is so the next scan retries it.
+        /// leave the file where it is so the next scan retries it. A failure while Stop() aborts
+        /// the thread is no fault of the file, which stays for the next start.
         /// </summary>
         private void Run()
         {
@@ -97,7 +98,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                                 stopwatch.Start();
                             }
                         }
-                        catch (InvalidEmailException ex)
+                        catch (InvalidEmailException ex) when ((Thread.CurrentThread.ThreadState & System.Threading.ThreadState.AbortRequested) == 0)
                         {
                             Logger.LogError(ex, "Failed to process email file from incoming folder");
                             try
@@ -122,7 +123,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                             Logger.LogError(ex, "DatabaseException for the file: {file}", file);
                             Thread.Sleep(this.interval);
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when ((Thread.CurrentThread.ThreadState & System.Threading.ThreadState.AbortRequested) == 0)
                         {
                             Logger.LogError(ex, "Failed to process email file from incoming folder");
                             try

@@ -122,7 +122,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
 
         /// <summary>
         /// Returns at once; the work runs on a thread-pool thread, and EndInvoke in Callback
-        /// rethrows any exception there.
+        /// rethrows any exception there, where it is logged.
         /// </summary>
         public void Process(string file)
         {
@@ -133,7 +133,14 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
         public delegate void ImportDlg(string file);
         private static void Callback(IAsyncResult ar)
         {
-            ((ImportDlg)ar.AsyncState).EndInvoke(ar);
+            try
+            {
+                ((ImportDlg)ar.AsyncState).EndInvoke(ar);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "Error trying to import file");
+            }
         }
     }
 }

@@ -54,6 +54,9 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                 File.Move(oldName, file);
                 //Extract file to relevant directory
                 string path = Path.Combine(mailBox.Import, Guid.NewGuid().ToString());
+                // The task is registered before extraction, so a cancel sent while the archive is
+                // being extracted stops the import before its first file.
+                ImportManager.Instance.AddTask(userId, path);
                 if (!Directory.Exists(path))
                     Directory.CreateDirectory(path);
 
@@ -111,13 +114,9 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                 }
                 catch (Exception ex)
                 {
+                    ImportManager.Instance.RemoveTask(userId);
                     throw new ApplicationException("Failed to Extract Archive", ex);
                 }
-
-
-                // The task is registered only after extraction, so a cancel sent during extraction
-                // is lost when this call adds the entry.
-                ImportManager.Instance.AddTask(userId, path);
 
                 var files = Disk.GetFiles(path);
 
@@ -144,24 +143,24 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                         {
                             items.Items.AddRange(record.Items);
                             importProgressRecord2.Successful++;
-                            // Notices go out in batches. With NewEmailMessageCount 10 and 25
-                            // files, sends happen at i 10, 20 and 24. A failed file at the last
-                            // index skips the final send, so its batch is never delivered.
-                            if ((i != 0 && i % this.emailGatewaySettings.NewEmailMessageCount == 0) || i == files.Count - 1)
-                            {
-                                //Send mail as unit
-                                var message = new MessageEventArgs(MessageType.NewEmailClient, items)
-                                {
-                                    MessageType = MessageType.NewEmailClient,
-                                    ToUserIds = new[] { userId }.ToList()
-                                };
-                                this.messageDeliver.SendMessage(this.emailGatewaySettings.ClientNotifyQueuePath, "Message", message);
-                                items = new EmailClientRecord();
-                            }
                         }
                         else
                         {
                             importProgressRecord2.Failed++;
+                        }
+                        // Notices go out in batches. With NewEmailMessageCount 10 and 25
+                        // files, sends happen at i 10, 20 and 24, whether or not that file
+                        // succeeded, so the last batch is always delivered.
+                        if ((i != 0 && i % this.emailGatewaySettings.NewEmailMessageCount == 0) || i == files.Count - 1)
+                        {
+                            //Send mail as unit
+                            var message = new MessageEventArgs(MessageType.NewEmailClient, items)
+                            {
+                                MessageType = MessageType.NewEmailClient,
+                                ToUserIds = new[] { userId }.ToList()
+                            };
+                            this.messageDeliver.SendMessage(this.emailGatewaySettings.ClientNotifyQueuePath, "Message", message);
+                            items = new EmailClientRecord();
                         }
 
                         SendResult(userId, importProgressRecord2);
@@ -190,9 +189,12 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
 
                 ImportManager.Instance.RemoveTask(userId);
 
-                // Deletes both the extracted folder and the folder that held the uploaded archive.
+                // Deletes the extracted folder and the uploaded archive; the folder that held it is
+                // removed only when no other archive is waiting there.
                 Disk.DeleteAllFiles(path, true);
-                Disk.DeleteAllFiles(Path.GetDirectoryName(file), true);
+                Disk.SafeDelete(file);
+                if (!Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(file)).Any())
+                    Directory.Delete(Path.GetDirectoryName(file));
             }
             catch (Exception ex)
             {
@@ -222,7 +224,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
             }
             catch (Exception ex)
             {
-                logger.LogError(ex, "Error when trying to Gateway Email '{File}'");
+                logger.LogError(ex, "Error when trying to Gateway Email '{File}'", emailFile);
                 record = null;
                 return false;
             }

@@ -119,12 +119,14 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                                     Disk.SafeDelete(file);
                                     Logger.LogDebug($"Extracted {file}");
                                 }
-                                catch (Exception)
+                                catch (Exception) when ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
                                 {
-                                    // Runs for any failure in extract, move or cleanup. If this
-                                    // move throws too, its exception replaces the original one,
-                                    // and the zip stays in the sync folder to be retried on the
-                                    // next scan.
+                                    // Runs for any failure in extract, move or cleanup, but not
+                                    // for an abort from Stop(). The temp folder is removed. If this
+                                    // move throws, its exception replaces the original one, and
+                                    // the zip stays in the sync folder to be retried on the next
+                                    // scan.
+                                    Disk.DeleteAllFiles(tempDir, true);
                                     File.Move(file, Path.Combine(this.mailBox.Invalid, Path.GetFileName(file)));
 
                                     // rethrow exception to log below

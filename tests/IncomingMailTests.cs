@@ -143,7 +143,7 @@ namespace EmailGateway.Tests
                 // The organizer's cancellation, captured from the sent mail.
                 Process(gateway, WithPart(TestGateway.UserAddress, TestGateway.ContactAddress, "Cancelled: Review",
                     "Content-Type: text/calendar; charset=utf-8; method=CANCEL", Calendar("CANCEL", uid, "NEEDS-ACTION"), XFrom, "X-PELDEBEX-XOrigin: O"));
-                Assert.Equal("Active", gateway.Sql("select MeetingStatus from Calendars where Id = @p0", calendar));
+                Assert.Equal("Cancelled", gateway.Sql("select MeetingStatus from Calendars where Id = @p0", calendar));
             }
         }
 

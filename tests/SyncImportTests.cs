@@ -48,13 +48,16 @@ namespace EmailGateway.Tests
                 // One mail more than a NewEmailMessageCount (20) batch, so the notices come in two sends.
                 const int mails = 22;
                 var archive = Archive(gateway, mails);
+                // Another user's upload waiting in the same folder stays there.
+                var waiting = Path.Combine(Path.GetDirectoryName(archive), Guid.NewGuid() + ".tmp");
+                File.Copy(archive, waiting);
                 gateway.Program.MessageDeliver.Start();
 
                 gateway.Program.ImportProcessor.ProcessEmail(archive);
 
                 Assert.Equal((long)mails, gateway.Count("select count(*) from Emails where OwnerId = @p0", gateway.UserId));
-                Assert.False(Directory.Exists(Path.GetDirectoryName(archive)));
-                Assert.Empty(Directory.GetFileSystemEntries(gateway.MailBox.Import));
+                Assert.Equal(new[] { waiting }, Directory.GetFileSystemEntries(Path.GetDirectoryName(archive)));
+                Assert.Single(Directory.GetFileSystemEntries(gateway.MailBox.Import));
                 Assert.False(ImportManager.Instance.CheckTask(gateway.UserId));
                 Assert.True(TestGateway.WaitFor(() => Notices(gateway.UserId, "NewEmailImport")
                     .Any(n => n.Contains("\"Message\":\"Finished\"") && n.Contains("\"Successful\":" + mails) && n.Contains("\"Failed\":0")), 10));
@@ -74,8 +77,8 @@ namespace EmailGateway.Tests
                 gateway.Program.MessageDeliver.Start();
                 var import = new Thread(() => gateway.Program.ImportProcessor.ProcessEmail(archive));
                 import.Start();
-                // The import runs only some milliseconds: watch for its task without pausing.
-                Assert.True(SpinWait.SpinUntil(() => ImportManager.Instance.CheckTask(gateway.UserId), 20000));
+                // Cancelled as soon as the extraction folder appears, while the archive is extracted.
+                Assert.True(SpinWait.SpinUntil(() => Directory.GetDirectories(gateway.MailBox.Import).Length > 1, 20000));
                 gateway.Program.Importer.Cancel(gateway.UserId);
                 Assert.True(import.Join(TimeSpan.FromSeconds(30)));
 

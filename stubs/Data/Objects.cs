@@ -123,7 +123,8 @@ namespace PELDEBEX.ServerCluster.Calendar
     public enum MeetingStatus
     {
         None,
-        Active
+        Active,
+        Cancelled
     }
 
     public enum CalendarMessageType
