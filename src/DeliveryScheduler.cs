@@ -100,11 +100,16 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
         {
             try
             {
-                Init();
                 while (true)
                 {
                     try
                     {
+                        // The accounts are loaded in the loop, so a failed load is retried on the
+                        // next poll.
+                        if (_smtpConfigurations == null)
+                        {
+                            Init();
+                        }
                         Run();
                         Thread.Sleep(_fileDetectInterval);
                     }
@@ -265,8 +270,8 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                         break;
                     }
 
-                    // The token is also passed to the continuation, so a cancel issued before the
-                    // send starts skips the cleanup below.
+                    // A cancel issued before the send starts cancels the send only; the cleanup
+                    // below still runs.
                     var cancellationTokenSource = new CancellationTokenSource();
                     var task = new Task(() => _emailDelivery.Send(emailFile), cancellationTokenSource.Token);
                     Guid taskId = _guid.NewGuid();
@@ -312,7 +317,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                             _preSentFiles.Remove(emailFile);
                             _bussyFiles.Remove(emailFile);
                         }
-                    }, cancellationTokenSource.Token);
+                    });
                     task.Start();
                 }
             }

@@ -92,12 +92,10 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 			if (string.IsNullOrWhiteSpace(fileName)) {
 				throw new ArgumentOutOfRangeException("fileName", EmailConstants.FileNameCanNotBeNullOrEmpty);
 			}
-			// This check runs outside the lock; the Add below throws if another thread queues the
-			// same file in between.
-			if (_fileAndErrorMessageDictionary.ContainsKey(fileName)) {
-				return;
-			}
 			using (TimedLock.Lock(_lockerQueue)) {
+				if (_fileAndErrorMessageDictionary.ContainsKey(fileName)) {
+					return;
+				}
 				//1. server name
 				IDictionary<string, PriorityQueue<string, int>> emailAddressEmailFileDictionary;
 				if(!_serverEmailAddressEmailFileDictionary.TryGetValue(serverName, out emailAddressEmailFileDictionary)) {

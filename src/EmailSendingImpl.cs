@@ -62,7 +62,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 				throw new ApplicationException(string.Format(GatewayConstants.ErrorEmailFileNotExist, emailFile));
 			}
 
-			MailMessage emailMessage = new MailMessage(emailFile);
+			using MailMessage emailMessage = new MailMessage(emailFile);
 			// A message with no From is given a placeholder sender name before the account lookup.
 			if(string.IsNullOrWhiteSpace(emailMessage.From)) {
 				emailMessage.SetFrom("", GatewayConstants.UnknownVoicemailMachineUser);
@@ -181,7 +181,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 					subject = emailMessage.Subject;
 				}
 
-				MailMessage mail = new MailMessage();
+				using MailMessage mail = new MailMessage();
 				mail.SetFrom(fromAddress, fromName);
 				mail.Subject = GatewayConstants.SubjectFailedDeliverRequest + subject;
 				mail.AddTo(fromAddress, fromName);
@@ -225,7 +225,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 		}
 
 		/// <summary>
-		/// Downloads each attachment, renames it in the temp folder, and saves the message to the
+		/// Downloads each attachment, renames it in a temp folder, and saves the message to the
 		/// outgoing folder.
 		/// </summary>
 		public void Send(MailMsgShort mailmsgShort) {
@@ -245,17 +245,19 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 				foreach(MailMsgAttachment attachment in mailmsgShort.Attachments) {
 					string filePathName = _fileServerDelegate.Download(attachment.BinaryFileId);
 					string attachmentFileName = string.Empty;
-					// Every inline file is renamed to the same base name, so two inline files with
-					// the same extension collide on the move.
+					// Each file is renamed in a new temp folder of its own, so two inline files with
+					// the same extension do not collide on the move.
+					string tempFolder = Disk.GetTempFolder("Email");
+					Directory.CreateDirectory(tempFolder);
 					if(attachment.FileType == OutgoingEmailAttachmentType.Inline) {
-						attachmentFileName = string.Format("{0}{1}{2}{3}", Disk.GetTempFolder(), Path.DirectorySeparatorChar, "Inline", Path.GetExtension(filePathName));
+						attachmentFileName = string.Format("{0}{1}{2}{3}", tempFolder, Path.DirectorySeparatorChar, "Inline", Path.GetExtension(filePathName));
 						File.Move(filePathName, attachmentFileName);
 					}
 					else if(attachment.FileType == OutgoingEmailAttachmentType.Attachment) {
 						// Regular attachments are numbered from 1, for example Attachment1.pdf,
 						// Attachment2.png.
 						string fileWithoutExtension = string.Format("Attachment{0}", attachmentIndex);
-						attachmentFileName = string.Format("{0}{1}{2}{3}", Disk.GetTempFolder(), Path.DirectorySeparatorChar, fileWithoutExtension, Path.GetExtension(filePathName));
+						attachmentFileName = string.Format("{0}{1}{2}{3}", tempFolder, Path.DirectorySeparatorChar, fileWithoutExtension, Path.GetExtension(filePathName));
 						attachmentIndex++;
 						File.Move(filePathName, attachmentFileName);
 					}
@@ -271,8 +273,9 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 				_logger.LogError(ex, GatewayConstants.ErrorSavingMessageToOutgoingDirectory);
 			}
 			finally {
-				// Every file in each attachment's directory is deleted, on success or failure;
-				// that directory is the shared temp folder.
+				// Each attachment's own temp folder is deleted, on success or failure, once the
+				// message is released.
+				mail.Dispose();
 				foreach(string attachment in attachmentList) {
 					Disk.DeleteAllFiles(Path.GetDirectoryName(attachment),true);
 				}

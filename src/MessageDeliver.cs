@@ -54,8 +54,14 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                 // Recoverable messages are stored on disk, so they survive a restart of the queue
                 // service.
                 iQueue.DefaultPropertiesToSend.Recoverable = true;
-                iQueue.Send(messageObj, label);
-                iQueue.Close();
+                try
+                {
+                    iQueue.Send(messageObj, label);
+                }
+                finally
+                {
+                    iQueue.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -144,8 +150,13 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                             messageToResend.Priority = MessagePriority.BelowNormal;
                         }
                         // The message is re-sent to the same queue it came from, so it is received
-                        // again by this handler.
+                        // again by this handler; the pause spreads the ten tries over ten seconds.
+                        System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1));
                         _queue.Send(messageToResend, message.Label);
+                    }
+                    else if (messageEventArgs != null)
+                    {
+                        _logger.LogError(ex, "Message dropped after {TryTimes} tries", messageEventArgs.TryTimes);
                     }
                 }
                 catch (Exception ex1)

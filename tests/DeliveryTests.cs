@@ -45,12 +45,18 @@ namespace EmailGateway.Tests
             using (var gateway = new TestGateway())
             {
                 Account(gateway, smtp.Port, true);
+                // The same address as a Microsoft 365 account makes the first load of accounts fail; the
+                // scheduler loads them again once the duplicate is gone.
+                var duplicate = Guid.NewGuid();
+                gateway.Sql("insert into Microsoft365Accounts (Id, EmailAddress) values (@p0, @p1)", duplicate, TestGateway.UserAddress);
                 var file = TestGateway.Drop(gateway.MailBox.Outgoing, TestGateway.Mail(TestGateway.UserAddress, TestGateway.ContactAddress, "Quarterly report"));
                 var scheduler = gateway.Program.DeliveryScheduler;
-                scheduler.Init();
-                scheduler.Run();
+                scheduler.Start();
+                Thread.Sleep(1500);
+                gateway.Sql("delete from Microsoft365Accounts where Id = @p0", duplicate);
 
                 Assert.True(TestGateway.WaitFor(() => !File.Exists(file) && Transactions(gateway)?.Contains(Path.GetFileName(file)) == false, 10));
+                scheduler.Stop();
                 Assert.Contains(smtp.Messages, m => m.Contains("Subject: Quarterly report"));
                 Assert.Equal(1L, gateway.Count("select count(*) from Emails e join EmailsUsers u on u.EmailId = e.Id "
                     + "where e.Subject = 'Quarterly report' and u.UserId = @p0", gateway.UserId));

@@ -37,10 +37,13 @@ namespace EmailGateway.Tests
             var deliver = new MessageDeliver(factory, new Settings(path), server);
             deliver.Start();
 
+            var started = DateTime.UtcNow;
             deliver.SendMessage(path, "label", new MessageEventArgs(MessageType.EmailNew, "retry me"));
 
-            Assert.True(TestGateway.WaitFor(() => server.Tries.Count >= calls, 5));
-            Thread.Sleep(300);
+            // The tries are a second apart, so a message server that is down for some seconds misses none.
+            Assert.True(TestGateway.WaitFor(() => server.Tries.Count >= calls, 20));
+            Assert.True(DateTime.UtcNow - started > TimeSpan.FromSeconds(9));
+            Thread.Sleep(1500);
             Assert.Equal(Enumerable.Range(0, calls), server.Tries);
             Assert.Equal(Enumerable.Range(1, calls - 1).Select(t => t <= 3 ? MessagePriority.AboveNormal : t <= 7 ? MessagePriority.Normal : MessagePriority.BelowNormal),
                 factory.Created.Select(m => m.Priority));

@@ -110,13 +110,14 @@ namespace PELDEBEX.ServerCluster.Email.Gateway.Delivery
         {
             try
             {
-                // Load AccountDictionary & ServerNameMapConcurrenceDictionary
-                Init();
-
                 while (true)
                 {
                     try
                     {
+                        // Load AccountDictionary & ServerNameMapConcurrenceDictionary; a failed
+                        // load is retried on the next pass.
+                        if (MyServerNameConcurrenceDictionary == null)
+                            Init();
                         Run();
 
                         Thread.Sleep(MyCheckInterval);
@@ -154,7 +155,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway.Delivery
             // "Account is not found."
             MyAccountDictionary = accountList
                 .Where(account => account.OutgoingServer != null && !string.IsNullOrWhiteSpace(account.OutgoingServer.Name))
-                .ToDictionary(account => account.EmailAddress, account => account.OutgoingServer.Name.ToLowerInvariant());
+                .ToDictionary(account => account.EmailAddress, account => account.OutgoingServer.Name.ToLowerInvariant(), StringComparer.OrdinalIgnoreCase);
 
             IList<SmtpConfiguration> smtpConfigurationList = MySmtpConfigurationDao.LoadAll();
             MyServerNameConcurrenceDictionary = smtpConfigurationList.ToDictionary(key => key.ServerName.ToLowerInvariant(), value => value.MaxConcurrence);
@@ -188,8 +189,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway.Delivery
                     continue;
                 }
 
-                // Lower-cased to match the account keys, which are stored as given by the
-                // database; an address that differs only in case there is never found.
+                // Lower-cased; the account keys compare without regard to case.
                 emailAddress = emailAddress.ToLowerInvariant();
 
                 // Lookup ServerName
@@ -290,8 +290,8 @@ namespace PELDEBEX.ServerCluster.Email.Gateway.Delivery
                         MyFileNamePriorityDictionary.Add(emailFile, priority);
                     }
                     task.Start();
-                    // Runs when the send ends; the cts token is passed here as well, so a cancel
-                    // from Clean can skip this continuation and leave its entries in place.
+                    // Runs when the send ends, also after a cancel from Clean, so its entries are
+                    // always removed.
                     task.ContinueWith(delegate (Task t)
                     {
                         using (TimedLock.Lock(MyLock))
@@ -311,7 +311,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway.Delivery
                             MyServerNameMapSmtpTaskDictionary[serverName].Remove(guid);
                             MyFileNamePriorityDictionary.Remove(emailFile);
                         }
-                    }, cts.Token);
+                    });
                 }
             }
 

@@ -94,12 +94,12 @@ namespace PELDEBEX.ServerCluster.Email.Gateway.Delivery
                 throw new ArgumentOutOfRangeException("emailAddress", "Email address must not be empty");
             if (String.IsNullOrWhiteSpace(fileName))
                 throw new ArgumentOutOfRangeException("fileName", "filename must not be empty");
-            // A file name that is already queued is ignored rather than added twice.
-            if (errorQueue.ContainsKey(fileName))
-                return;
-
             using (TimedLock.Lock(lockObject))
             {
+                // A file name that is already queued is ignored rather than added twice.
+                if (errorQueue.ContainsKey(fileName))
+                    return;
+
                 IDictionary<string, PriorityQueue<string, int>> v;
 
                 if (!queue.TryGetValue(serverName, out v))
