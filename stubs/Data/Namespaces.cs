@@ -14,7 +14,7 @@ namespace PELDEBEX.ServerCluster.Common
     }
 }
 
-namespace PELDEBEX.ServerCluster.Property.Interface
+namespace PELDEBEX.ServerCluster.Property
 {
     internal static class NamespaceMarker
     {
