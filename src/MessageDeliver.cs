@@ -21,7 +21,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
         /// instance.
         /// </summary>
         private static IMessageQueueFactory _messageQueueFactory;
-        private readonly TimeSpan _10MinuteTimeSpan;
+        private readonly TimeSpan _logErrorInterval;
         private readonly IMessageServerInternal _messageServer;
         private readonly string _notifyTransportReadPath;
         private DateTime _lastLogError;
@@ -29,9 +29,8 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
 
         public MessageDeliver(IMessageQueueFactory messageQueueFactory, IEmailGatewaySettings emailGatewaySettings, IMessageServerInternal messageServerInternal)
         {
-            // Despite the field name, the interval is 3 minutes; errors are logged at most once
-            // per interval.
-            _10MinuteTimeSpan = new TimeSpan(0, 3, 0);
+            // Errors are logged at most once per interval.
+            _logErrorInterval = new TimeSpan(0, 3, 0);
             // Starting at the current time suppresses error logs during the first interval after
             // construction.
             _lastLogError = DateTime.UtcNow;
@@ -120,7 +119,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
             }
             catch (Exception ex)
             {
-                if (DateTime.UtcNow.Subtract(_lastLogError) > _10MinuteTimeSpan)
+                if (DateTime.UtcNow.Subtract(_lastLogError) > _logErrorInterval)
                 {
                     _lastLogError = DateTime.UtcNow;
                     _logger.LogError(ex, "Error sending messages");
