@@ -43,8 +43,8 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                 {
                     try
                     {
-                        string file2 = file.Replace("_tmp", ".tmp");
-                        File.Move(file, file2);
+                        string restoredFile = file.Replace("_tmp", ".tmp");
+                        File.Move(file, restoredFile);
                     }
                     catch (Exception ex)
                     {

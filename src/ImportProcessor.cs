@@ -120,7 +120,7 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
 
                 var files = Disk.GetFiles(path);
 
-                var importProgressRecord2 = new EmailImportProgressRecord()
+                var progressRecord = new EmailImportProgressRecord()
                 {
                     EmailImportProgressRecordType = EmailImportProgressRecordType.Progress,
                     Total = files.Count,
@@ -142,11 +142,11 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                         if (ProcessEmail(files[i], out EmailClientRecord record) && record != null)
                         {
                             items.Items.AddRange(record.Items);
-                            importProgressRecord2.Successful++;
+                            progressRecord.Successful++;
                         }
                         else
                         {
-                            importProgressRecord2.Failed++;
+                            progressRecord.Failed++;
                         }
                         // Notices go out in batches. With NewEmailMessageCount 10 and 25
                         // files, sends happen at i 10, 20 and 24, whether or not that file
@@ -163,28 +163,28 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                             items = new EmailClientRecord();
                         }
 
-                        SendResult(userId, importProgressRecord2);
+                        SendResult(userId, progressRecord);
                         continue;
                     }
 
-                    var x = new MessageEventArgs(MessageType.NewEmailClient, items)
+                    var cancelMessage = new MessageEventArgs(MessageType.NewEmailClient, items)
                     {
                         MessageType = MessageType.NewEmailClient,
                         ToUserIds = new[] { userId }.ToList()
                     };
-                    this.messageDeliver.SendMessage(this.emailGatewaySettings.ClientNotifyQueuePath, "Message", x);
-                    importProgressRecord2.Message = "Cancelled";
-                    importProgressRecord2.Complete = true;
-                    SendResult(userId, importProgressRecord2);
+                    this.messageDeliver.SendMessage(this.emailGatewaySettings.ClientNotifyQueuePath, "Message", cancelMessage);
+                    progressRecord.Message = "Cancelled";
+                    progressRecord.Complete = true;
+                    SendResult(userId, progressRecord);
                     break;
                 }
 
                 // A cancelled run has already sent its final Complete result.
-                if (!importProgressRecord2.Complete)
+                if (!progressRecord.Complete)
                 {
-                    importProgressRecord2.Message = "Finished";
-                    importProgressRecord2.Complete = true;
-                    SendResult(userId, importProgressRecord2);
+                    progressRecord.Message = "Finished";
+                    progressRecord.Complete = true;
+                    SendResult(userId, progressRecord);
                 }
 
                 ImportManager.Instance.RemoveTask(userId);
