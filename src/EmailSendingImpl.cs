@@ -79,10 +79,6 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 				if(account != null) {
 					SmtpServer smtpServer = account.OutgoingServer;
 					if(smtpServer.RequireAuthentication) {
-						string host = smtpServer.Name;
-						int port = smtpServer.Port;
-						bool ssl = smtpServer.SslMode == SslStartupMode.UseImplicitSsl;
-						bool tls = smtpServer.SslMode == SslStartupMode.UseStartTls;
 						string username;
 						string password;
 						// The outgoing server may reuse the incoming account's login instead of
@@ -95,22 +91,18 @@ namespace PELDEBEX.ServerCluster.Email.Gateway {
 							username = account.OutgoingUsername;
 							password = account.OutgoingPassword;
 						}
-						mailBeeSmtp.SmtpHost = host;
-						mailBeeSmtp.SmtpPort = port;
-						mailBeeSmtp.SmtpSSL = ssl;
-						mailBeeSmtp.SmtpTSL = tls;
+						mailBeeSmtp.SmtpHost = smtpServer.Name;
+						mailBeeSmtp.SmtpPort = smtpServer.Port;
+						mailBeeSmtp.SmtpSSL = smtpServer.SslMode == SslStartupMode.UseImplicitSsl;
+						mailBeeSmtp.SmtpTSL = smtpServer.SslMode == SslStartupMode.UseStartTls;
 						mailBeeSmtp.SmtpUsername = username;
 						mailBeeSmtp.SmtpPassword = password;
 					}
 					else {
-						string host = smtpServer.Name;
-						int port = smtpServer.Port;
-						bool ssl = smtpServer.SslMode == SslStartupMode.UseImplicitSsl;
-						bool tls = smtpServer.SslMode == SslStartupMode.UseStartTls;
-						mailBeeSmtp.SmtpHost = host;
-						mailBeeSmtp.SmtpPort = port;
-						mailBeeSmtp.SmtpSSL = ssl;
-						mailBeeSmtp.SmtpTSL = tls;
+						mailBeeSmtp.SmtpHost = smtpServer.Name;
+						mailBeeSmtp.SmtpPort = smtpServer.Port;
+						mailBeeSmtp.SmtpSSL = smtpServer.SslMode == SslStartupMode.UseImplicitSsl;
+						mailBeeSmtp.SmtpTSL = smtpServer.SslMode == SslStartupMode.UseStartTls;
 						mailBeeSmtp.SmtpUsername = null;
 						mailBeeSmtp.SmtpPassword = null;
 					}

@@ -43,9 +43,9 @@ namespace PELDEBEX.ServerCluster.Email.Gateway
                     // If the file cannot be parsed, these defaults stay in place and the email is
                     // still listed, so a broken file can still be deleted or requeued from the
                     // list.
-                    var subject = (string)null;
-                    var from = (string)null;
-                    var to = (string)null;
+                    string subject = null;
+                    string from = null;
+                    string to = null;
                     var date = DateTime.MinValue;
 
                     try
